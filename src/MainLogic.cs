@@ -45,6 +45,7 @@ namespace com.bratanix
         {
             TaxCenterParams _tcprm = new TaxCenterParams(true, STR_TaxCenter);
             _tcprm.Load();
+            ServicePointManager.ServerCertificateValidationCallback = RemoteCertificateValidationCallback;
 
             try { objMOS = new ManagementObjectSearcher("SELECT * FROM  Win32_OperatingSystem"); }
             catch { objMOS = null; }
@@ -569,15 +570,15 @@ namespace com.bratanix
                 }
 
                 DirectoryInfo[] vsDiAllInCurPsg = Psg.GetDirectories();
+                Array.Sort(vsDiAllInCurPsg, (a, b) => string.CompareOrdinal(a.Name, b.Name));
 
                 // Filter only folders that look like a date serial and then search for the max and the second max serials
                 int _max = 0;
                 DirectoryInfo _maxdi = null;
                 DirectoryInfo _2ndmaxdi = null;
 
-                // Takes 4-digit folder names as Z numbers. The second-highest is updated only when
-                // the maximum changes, so it is the previous maximum in listing order, not
-                // necessarily the second-largest overall.
+                // Takes 4-digit folder names as Z numbers. The folders are sorted by name above, so
+                // the previous maximum is the second-highest Z number.
                 foreach (DirectoryInfo q in vsDiAllInCurPsg)
                 {
                     if (q.Name.Length != 4) continue;
@@ -683,6 +684,8 @@ namespace com.bratanix
                 }
 
                 DirectoryInfo[] vsDiAllInCurPsg = EafDssDir.GetDirectories();
+                // Sorted by name, so the previous maximum is the second-highest date.
+                Array.Sort(vsDiAllInCurPsg, (a, b) => string.CompareOrdinal(a.Name, b.Name));
 
                 int _max_date = 0;
                 DirectoryInfo _max_date_di = null;
@@ -913,8 +916,8 @@ namespace com.bratanix
 
                 if (j == 0) continue;  // No B file in this Z folder, continue to next Z folder
 
-                string sz = string.Format("*{0:D4}{1}", max_z, Resources.C_SUFFIX);
-                foreach (FileInfo fi in z_di.GetFiles(sz))
+                string sz = string.Format("{0:D4}{1}", max_z, Resources.C_SUFFIX);
+                foreach (FileInfo fi in z_di.GetFiles("*" + sz))
                 {
                     if (fi.Name.EndsWith(sz) && fi.Name.Length == 31)
                     {
