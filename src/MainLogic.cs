@@ -355,11 +355,11 @@ namespace com.bratanix
                         // never have connected.
                         s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.DontLinger, true);
                         s.Disconnect(false);
-                        s.Close();
                     }
                     catch
                     {
                     }
+                    s.Close();
                 }
             }
         }
@@ -694,7 +694,7 @@ namespace com.bratanix
                 foreach (DirectoryInfo q in vsDiAllInCurPsg)
                 {
                     // Date folders must be 6-digit names. If none qualify, _max_date_di stays null
-                    // and the following GetFiles throws, which ends the whole work cycle.
+                    // and the serial is posted with DATE_FATALERROR dates and no B file.
                     if (q.Name.Length != 6) continue;
                     int d;
                     if (!int.TryParse(q.Name, out d) || d <= _max_date) continue;
@@ -707,7 +707,7 @@ namespace com.bratanix
                 int _max_fasy = 0;
                 string _max_fasy_filename = string.Empty;
                 
-                FileInfo[] fis = _max_date_di.GetFiles("*_?.txt");
+                FileInfo[] fis = _max_date_di == null ? new FileInfo[0] : _max_date_di.GetFiles("*_?.txt");
                 foreach (FileInfo fi in fis)
                 {
                     int _fasy;
@@ -736,7 +736,7 @@ namespace com.bratanix
                 // Check if there is at least one trusted signature present
                 // If not, then do not post any trusted signature
 
-                fis = _max_date_di.GetFiles(string.Format("*{0}0001_b.txt", _max_fasy_filename));
+                fis = _max_date_di == null ? null : _max_date_di.GetFiles(string.Format("*{0}0001_b.txt", _max_fasy_filename));
                 if (fis == null || fis.Length == 0)
                 {
                     sb.AppendFormat("\t{0}", Resources.DATE_FATALERROR);
@@ -829,10 +829,11 @@ namespace com.bratanix
         {
             try
             {
-                PerformanceCounter p = new PerformanceCounter("Memory", "Available MBytes");
-
-                float f = p.NextValue();
-                return f.ToString();
+                using (PerformanceCounter p = new PerformanceCounter("Memory", "Available MBytes"))
+                {
+                    float f = p.NextValue();
+                    return f.ToString();
+                }
             }
             catch
             {
@@ -898,9 +899,9 @@ namespace com.bratanix
 
             for (i = max_date; i > 0; --i)
             {
-                // The folder name is built from max_date, not from i, so every pass looks at the
-                // same folder. Only that folder is ever examined.
-                z_di = new DirectoryInfo(Path.Combine(eafdss_di.FullName, string.Format("{0:D6}", max_date)));
+                // Walks down the dates from the newest; a date with no folder is skipped.
+                z_di = new DirectoryInfo(Path.Combine(eafdss_di.FullName, string.Format("{0:D6}", i)));
+                if (!z_di.Exists) continue;
 
                 j = 0;
                 fi_last_b = null;
@@ -969,6 +970,7 @@ namespace com.bratanix
             string Date = Resources.DATE_FATALERROR;
             string filename = null;
             last_z = 0;
+            if (max_date_di == null) return Date;
 
             // Tries Z max in the newest date folder first, then Z max-1 in the same folder, then Z
             // max-1 in the previous date folder.

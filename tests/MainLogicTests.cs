@@ -129,6 +129,14 @@ namespace com.bratanix.Tests
             this.Write("fasy2/" + G + "/261212/" + G + "26121200030001_b.txt", Signature("0001", "0000EEEE", "2612120800", G));
             this.Write("fasy2/" + G + "/261212/" + G + "26121200030002_b.txt", Signature("0002", "0000FFFF", "2612121200", G));
             this.Write("fasy2/" + G + "/261212/" + G + "26121218000003_c.txt", "Z");
+            // Fasy, third root: the newest date folder has no B file yet, so the last B is in the one before it.
+            const string H = "HHH22222222";
+            this.Write("fasy3/" + H + "/261211/" + H + "26121100050001_b.txt", Signature("0001", "0000GGGA", "2612110800", H));
+            this.Write("fasy3/" + H + "/261211/" + H + "26121100050002_b.txt", Signature("0002", "0000GGGB", "2612110900", H));
+            Directory.CreateDirectory(Path.Combine(this.dir, "fasy3", H, "261212"));
+            // Fasy, fourth root: a serial with no date folder.
+            const string J = "JJJ33333333";
+            Directory.CreateDirectory(Path.Combine(this.dir, "fasy4", J, "misc"));
             // POS: store 001, the A0 report of its highest Z.
             string a0 = string.Join("\r\n", "ΑΡΙΘΜΟΣ Ζ: {0}", "ΑΡΙΘΜΟΣ ΑΠΟΔΕΙΞΕΩΝ: 120", "ΑΛΛΑΓΕΣ ΦΠΑ: 0", "ΑΛΛΑΓΕΣ ΚΕΙΜΕΝΟΥ: 1",
                 "ΣΦΑΛΜΑΤΑ CMOS: 5", "ΣΦΑΛΜΑΤΑ CF: 6", "ΣΦΑΛΜΑΤΑ ΕΚΤΥΠΩΤΗ: 2", "ΕΠΕΜΒΑΣΕΙΣ ΤΕΧΝΙΚΟΥ: 3", "ΑΠΟΣΥΝΔΕΣΕΙΣ ΣΥΣΚΕΥΗΣ: 4",
@@ -139,7 +147,7 @@ namespace com.bratanix.Tests
             Dictionary<string, string> f = Poll(p =>
             {
                 p.UserData = Path.Combine(this.dir, "spool");
-                p.FasyData = Path.Combine(this.dir, "fasy1") + "| " + Path.Combine(this.dir, "fasy2") + "|";
+                p.FasyData = Path.Combine(this.dir, "fasy1") + "| " + Path.Combine(this.dir, "fasy2") + "|" + Path.Combine(this.dir, "fasy3") + "|" + Path.Combine(this.dir, "fasy4");
                 p.POSData = Path.Combine(this.dir, "pos");
             });
 
@@ -147,7 +155,9 @@ namespace com.bratanix.Tests
             Assert.Equal(
                 "\r\n" + S + "\t2026-12-12 09:15:00.000\t2026-12-04 18:30:00.000\t5\t0000BBBB\t3\tPRI0004\t1" +
                 "\r\n" + F + "\t2026-12-12 08:30:00.000\t2026-12-11 17:00:00.000\t8\t0000DDDD\t3\t\t2" +
-                "\r\n" + G + "\t2026-12-12 08:00:00.000\t2026-12-12 18:00:00.000\t3\t0000FFFF\t1\t\t2", f["PCK2"]);
+                "\r\n" + G + "\t2026-12-12 08:00:00.000\t2026-12-12 18:00:00.000\t3\t0000FFFF\t1\t\t2" +
+                "\r\n" + H + "\t2099-12-31 23:59:00.000\t2099-12-31 23:59:00.000\t0\t0000GGGB\t3\t\t2" +
+                "\r\n" + J + "\t2099-12-31 23:59:00.000\t2099-12-31 23:59:00.000\t0\t0\t0\t\t2", f["PCK2"]);
             Assert.Equal("\r\n001\tPOS12345\t2026-12-12 21:30:05.000\t42\t120\t0\t1\t5\t6\t2\t3\t4", f["PCK3"]);
         }
 
