@@ -152,7 +152,7 @@ namespace com.bratanix
 
             Socket s = null;
 
-            StringBuilder sbEzdfss = new StringBuilder();
+            StringBuilder sbEafdss = new StringBuilder();
             StringBuilder sbPOS = new StringBuilder();
 
             iRemotePost irp;
@@ -289,7 +289,7 @@ namespace com.bratanix
                     irp.VarValues[11] = string.Empty;
                     // The spooler folders are scanned only when the signing server gave no
                     // payload.
-                    if(!string.IsNullOrEmpty(_tcprm.UserData)) TaxSpoolerFileScanning(_tcprm, ref sbEzdfss);
+                    if(!string.IsNullOrEmpty(_tcprm.UserData)) TaxSpoolerFileScanning(_tcprm, ref sbEafdss);
                 }
 
                 if (!string.IsNullOrEmpty(_tcprm.FasyData))
@@ -301,7 +301,7 @@ namespace com.bratanix
                     {
                         string fasy_path = a.Trim();
                         if (string.IsNullOrEmpty(fasy_path)) continue;
-                        FasyFileScanning(fasy_path, ref sbEzdfss);
+                        FasyFileScanning(fasy_path, ref sbEafdss);
                     }
                 }
 
@@ -311,7 +311,7 @@ namespace com.bratanix
                 }
 
                 irp.VarNames[12] = "PCK2";
-                irp.VarValues[12] = sbEzdfss.ToString();
+                irp.VarValues[12] = sbEafdss.ToString();
                 
                 if (CheckPOS)
                 {
