@@ -281,8 +281,7 @@ namespace com.bratanix
                     try { enc = Encoding.GetEncoding(1253); }
                     catch { enc = Encoding.ASCII; }
 
-                    string pck1 = enc.GetString(data);
-                    irp.VarValues[11] = pck1;
+                    irp.VarValues[11] = enc.GetString(data);
                 }
                 else
                 {
@@ -831,8 +830,7 @@ namespace com.bratanix
             {
                 using (PerformanceCounter p = new PerformanceCounter("Memory", "Available MBytes"))
                 {
-                    float f = p.NextValue();
-                    return f.ToString();
+                    return p.NextValue().ToString();
                 }
             }
             catch
