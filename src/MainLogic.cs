@@ -117,7 +117,7 @@ namespace com.bratanix
                 // the last worker start. Cancellation is therefore noticed within about 200 ms.
                 if ((dtNow - dtThreadStarted) < tsPollingPeriod) { System.Threading.Thread.Sleep(200); continue; }
 
-                // Only start a new main work thread if the previous ome has already finished
+                // Only start a new main work thread if the previous one has already finished
                 if (!MainWork_Running)
                 {
                     dtThreadStarted = dtNow;
@@ -614,7 +614,7 @@ namespace com.bratanix
 
         private static string LocateAndProcessPri(DirectoryInfo max_z_di, DirectoryInfo prev_z_di)
         {
-            // Search in bot max and 2nd max z/date folders for pri files
+            // Search in both max and 2nd max z/date folders for pri files
             string sFiltered_PRI = string.Format("*{0}", Resources.PRI_SUFFIX);
             FileInfo[] vFilteredFIs = null;
             string s_last_pri = null;
